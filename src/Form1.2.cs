@@ -12,28 +12,28 @@ namespace test
         /// <summary>
         /// Index i is timer i+1, matching the labels Timer 1 to Timer 8. The designer numbers do
         /// not follow position, so this table is the only record of which control belongs to which
-        /// timer and day. Check chk_toff/chk_ton against chk_ton_list/chk_toff_list in
-        /// control_list_add before changing either.
+        /// timer and day. chk_ton and chk_toff hold the same boxes as chk_ton_list and
+        /// chk_toff_list in control_list_add, so a box captioned ON timer sets the ON bit.
         /// </summary>
         private void fill_periodControl()
         {
-            periodControls.chk_toff[0] = checkBox19;
-            periodControls.chk_toff[1] = checkBox21;
-            periodControls.chk_toff[2] = checkBox23;
-            periodControls.chk_toff[3] = checkBox25;
-            periodControls.chk_toff[4] = checkBox27;
-            periodControls.chk_toff[5] = checkBox29;
-            periodControls.chk_toff[6] = checkBox31;
-            periodControls.chk_toff[7] = checkBox33;
+            periodControls.chk_ton[0] = checkBox19;
+            periodControls.chk_ton[1] = checkBox21;
+            periodControls.chk_ton[2] = checkBox23;
+            periodControls.chk_ton[3] = checkBox25;
+            periodControls.chk_ton[4] = checkBox27;
+            periodControls.chk_ton[5] = checkBox29;
+            periodControls.chk_ton[6] = checkBox31;
+            periodControls.chk_ton[7] = checkBox33;
 
-            periodControls.chk_ton[0] = checkBox20;
-            periodControls.chk_ton[1] = checkBox22;
-            periodControls.chk_ton[2] = checkBox24;
-            periodControls.chk_ton[3] = checkBox26;
-            periodControls.chk_ton[4] = checkBox28;
-            periodControls.chk_ton[5] = checkBox30;
-            periodControls.chk_ton[6] = checkBox32;
-            periodControls.chk_ton[7] = checkBox34;
+            periodControls.chk_toff[0] = checkBox20;
+            periodControls.chk_toff[1] = checkBox22;
+            periodControls.chk_toff[2] = checkBox24;
+            periodControls.chk_toff[3] = checkBox26;
+            periodControls.chk_toff[4] = checkBox28;
+            periodControls.chk_toff[5] = checkBox30;
+            periodControls.chk_toff[6] = checkBox32;
+            periodControls.chk_toff[7] = checkBox34;
 
             // Only timers 1 to 6 get date pickers here; slots 6 and 7 of tonDate and toffDate are
             // not set. Time pickers cover all eight timers.
@@ -290,7 +290,7 @@ namespace test
                 btImport.Text = "导入数据";
                 btExport.Text = "导出数据";
 
-                groupBox1.Text = "演示设置";
+                groupBox1.Text = "延时设置";
                 groupBox2.Text = "开机延时";
                 groupBox3.Text = "关机延时";
                 foreach (CheckBox c in on_chklist)
@@ -461,6 +461,11 @@ namespace test
             fill_panel();
             mark = -1;
         }
+
+        private static int s = 0;
+        private static int rlen = 0;
+        private static byte xr = 0;
+        private static byte[] buf = new byte[22];
 
         /// <summary>
         /// Reassembles frames from UDP bytes that may arrive split across calls, so the state s,
