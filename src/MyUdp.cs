@@ -1,0 +1,61 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using constval;
+using test;
+
+namespace udp
+{
+    /// <summary>
+    /// The program's UDP port. Replies are handed to RcvEvent on the receiving thread.
+    /// </summary>
+    public class MyUdp
+    {
+        public delegate void RcvHandler(IPEndPoint ip, byte[] data);
+
+        public event RcvHandler RcvEvent;
+
+        private UdpClient client;
+
+        /// <summary>
+        /// Throws when the port is already taken.
+        /// </summary>
+        public MyUdp()
+        {
+            client = new UdpClient(new IPEndPoint(IPAddress.Any, ConstVal.HOST_PORT));
+        }
+
+        public void beginRecive()
+        {
+            Thread t = new Thread(recive);
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        private void recive()
+        {
+            while (true)
+            {
+                IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
+                byte[] data = client.Receive(ref ep);
+                if (RcvEvent != null)
+                    RcvEvent(ep, data);
+            }
+        }
+
+        /// <summary>
+        /// Sends to the unit and records the tick, so timer1_Tick can time out the reply.
+        /// </summary>
+        public void send(ref DevControl dc, long tick, byte[] data)
+        {
+            xsend(dc.ip.Text, data);
+            dc.tick = tick;
+            dc.send_flag = 1;
+        }
+
+        public void xsend(string ip, byte[] data)
+        {
+            client.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), ConstVal.DEV_PORT));
+        }
+    }
+}
