@@ -337,14 +337,14 @@ namespace test
                         int i1 = i, j1 = j, v1 = v;
                         mi = delegate()
                         {
-                            devControl[ndev].on_delay_list[j1].Text = v1.ToString();
+                            on_delay_list[j1].Text = v1.ToString();
                             if ((rdt[i1] & 0x80) > 0)
                             {
-                                devControl[ndev].on_chklist[j1].Checked = true;
+                                on_chklist[j1].Checked = true;
                             }
                             else
                             {
-                                devControl[ndev].on_chklist[j1].Checked = false;
+                                on_chklist[j1].Checked = false;
                             }
                         };
                         this.Invoke(mi);
@@ -356,14 +356,14 @@ namespace test
                         int i1 = i, j1 = j, v1 = v;
                         mi = delegate()
                         {
-                            devControl[ndev].off_delay_list[j1].Text = v1.ToString();
+                            off_delay_list[j1].Text = v1.ToString();
                             if ((rdt[i1] & 0x80) > 0)
                             {
-                                devControl[ndev].off_chklist[j1].Checked = true;
+                                off_chklist[j1].Checked = true;
                             }
                             else
                             {
-                                devControl[ndev].off_chklist[j1].Checked = false;
+                                off_chklist[j1].Checked = false;
                             }
                         };
                         this.Invoke(mi);

@@ -298,13 +298,12 @@ namespace test
 
 
         /// <summary>
-        /// The mouse position is turned into a screen point by adding the form's Location.
-        /// Scrolling happens only while that point falls inside the panel.
+        /// The mouse position, relative to the panel, is turned into a screen point by
+        /// pl.PointToScreen. Scrolling happens only while that point falls inside the panel.
         /// </summary>
         void FormSample_MouseWheel(object sender, MouseEventArgs e)
         {
-            Point _p2 = new Point(e.X, e.Y);
-            _p2.Offset(this.Location.X, this.Location.Y);
+            Point _p2 = pl.PointToScreen(new Point(e.X, e.Y));
 
             if (pl.RectangleToScreen(pl.DisplayRectangle).Contains(_p2))
             {
