@@ -433,6 +433,16 @@ namespace test
                                     devControl[ndev].jl_sw_flag = 2;
                                     myUdp.send(ref devControl[ndev], tick, Proto.close());
                                 }
+                                else if (off_work_mode == true)
+                                {
+                                    // The last unit is off, so the off-work chain is done.
+                                    off_work_mode = false;
+                                    mi = delegate()
+                                    {
+                                        button8.Enabled = true;
+                                    };
+                                    this.Invoke(mi);
+                                }
                             }
                         }
                     }
