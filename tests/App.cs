@@ -133,19 +133,15 @@ namespace test.Tests
 
         public static void Sql(string sql, params object[] args)
         {
-            using (var c = new SQLiteConnection("Data Source=devlist.db;Version=3;"))
-            {
-                c.Open();
-                using (var cmd = new SQLiteCommand(sql, c))
-                {
-                    for (int i = 0; i < args.Length; i++)
-                        cmd.Parameters.AddWithValue("@" + i, args[i]);
-                    cmd.ExecuteNonQuery();
-                }
-            }
+            Run(sql, args, cmd => cmd.ExecuteNonQuery());
         }
 
         public static long Count(string sql, params object[] args)
+        {
+            return Convert.ToInt64(Run(sql, args, cmd => cmd.ExecuteScalar()));
+        }
+
+        static T Run<T>(string sql, object[] args, Func<SQLiteCommand, T> f)
         {
             using (var c = new SQLiteConnection("Data Source=devlist.db;Version=3;"))
             {
@@ -154,7 +150,7 @@ namespace test.Tests
                 {
                     for (int i = 0; i < args.Length; i++)
                         cmd.Parameters.AddWithValue("@" + i, args[i]);
-                    return Convert.ToInt64(cmd.ExecuteScalar());
+                    return f(cmd);
                 }
             }
         }
