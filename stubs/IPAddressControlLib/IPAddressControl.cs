@@ -22,7 +22,6 @@ namespace IPAddressControlLib
                 fields[i].MaxLength = 3;
                 fields[i].TextAlign = HorizontalAlignment.Center;
                 fields[i].TextChanged += delegate { OnTextChanged(EventArgs.Empty); };
-                fields[i].Enter += delegate(object s, EventArgs e) { ((TextBox)s).SelectAll(); };
                 Controls.Add(fields[i]);
                 if (i < 3)
                 {
