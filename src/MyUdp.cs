@@ -44,13 +44,14 @@ namespace udp
         }
 
         /// <summary>
-        /// Sends to the unit and records the tick, so timer1_Tick can time out the reply.
+        /// Records the tick, so timer1_Tick can time out the reply, and sends to the unit. The
+        /// record comes first: the reply may arrive before xsend returns.
         /// </summary>
         public void send(ref DevControl dc, long tick, byte[] data)
         {
-            xsend(dc.ip.Text, data);
             dc.tick = tick;
             dc.send_flag = 1;
+            xsend(dc.ip.Text, data);
         }
 
         public void xsend(string ip, byte[] data)

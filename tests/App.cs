@@ -4,6 +4,7 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -76,18 +77,18 @@ namespace test.Tests
         /// <summary>
         /// Waits for the condition, read on the UI thread.
         /// </summary>
-        public static void Until(Func<bool> cond, int ms = 15000)
+        public static void Until(Func<bool> cond, int ms = 15000, [CallerLineNumber] int line = 0)
         {
-            Wait(() => Ui(cond), ms);
+            Wait(() => Ui(cond), ms, line);
         }
 
-        static void Wait(Func<bool> cond, int ms = 15000)
+        static void Wait(Func<bool> cond, int ms = 15000, [CallerLineNumber] int line = 0)
         {
             var sw = Stopwatch.StartNew();
             while (!cond())
             {
                 if (sw.ElapsedMilliseconds > ms)
-                    Assert.Fail("timed out");
+                    Assert.Fail("timed out waiting at line " + line);
                 Thread.Sleep(50);
             }
         }

@@ -33,7 +33,8 @@ namespace test.Tests
         {
             App.Devices(ips);
             App.Page(1);
-            App.Until(() => App.Units.All(u => u.ip.Text == Dead || u.led_net_status.ForeColor == Color.Green));
+            // a fresh unit has all eight channels masked
+            App.Until(() => App.Units.All(u => u.ip.Text == Dead || u.led_net_status.ForeColor == Color.Green && u.chk_mask_all.Checked));
         }
 
         static bool Lamps(int unit, Color c)
