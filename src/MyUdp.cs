@@ -22,7 +22,9 @@ namespace udp
         /// </summary>
         public MyUdp()
         {
-            client = new UdpClient(new IPEndPoint(IPAddress.Any, ConstVal.HOST_PORT));
+            client = new UdpClient();
+            client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+            client.Client.Bind(new IPEndPoint(IPAddress.Any, ConstVal.HOST_PORT));
         }
 
         public void beginRecive()

@@ -100,13 +100,13 @@ namespace test.Tests
         }
 
         /// <summary>
-        /// Waits for a dialog other than the main form, closes it with the given answer and
+        /// Waits for a dialog other than a main form, closes it with the given answer and
         /// returns the message it showed.
         /// </summary>
         public static string Answer(DialogResult r, Action<Form> fill = null)
         {
             Form d = null;
-            Wait(() => (d = Forms().FirstOrDefault(f => f != Form && f.Visible)) != null);
+            Wait(() => (d = Forms().FirstOrDefault(f => !(f is Form1) && f.Visible)) != null);
             string text = (string)d.GetType().GetField("msgbox_text", Any)?.GetValue(d);
             d.Invoke(new Action(() =>
             {
