@@ -774,6 +774,18 @@ namespace test
             }
             else
             {
+                // A new address must not be one that another listed device already has.
+                foreach (ListViewItem rec in listView1.Items)
+                {
+                    if (!ip.Equals(oldip) && ip.Equals(rec.SubItems[1].Text))
+                    {
+                        string s = lang_flag == 0 ? "IP地址已经存在" : "IP address existed";
+                        MessageBox.Show(s);
+                        ipAddressControl3.Focus();
+                        return;
+                    }
+                }
+
                 string insert_str;
                 using (m_dbConnection = new SQLiteConnection(String.Format("Data Source={0};Version=3;", db_name)))
                 {

@@ -90,6 +90,12 @@ namespace test.Tests
             App.Later(() => App.Click("btnDevModify"));
             Assert.AreEqual("请先选中设备.", App.Answer(DialogResult.OK));
 
+            Select(1);
+            Fill("Taken", "127.0.0.7", "");
+            App.Later(() => App.Click("btnDevModify"));
+            Assert.AreEqual("IP地址已经存在", App.Answer(DialogResult.OK));
+            Assert.AreEqual(new[] { "127.0.0.7 127.0.0.7", "127.0.0.8 127.0.0.8" }, Rows());
+
             App.Call("pr_insert", "127.0.0.7", new Period());
             Select(0);
             Fill("Renamed", "127.0.0.6", "Amp");
