@@ -284,13 +284,14 @@ namespace test
         }
 
         /// <summary>
-        /// Only the direct children are disposed. Their own children are removed from them but not
-        /// disposed here.
+        /// Disposes every control below cParent, children before their parents. The loop runs over
+        /// a copy, because a disposed control leaves its parent's collection.
         /// </summary>
         private void DisposeControls(Control cParent)
         {
-            foreach (Control cChild in cParent.Controls)
+            foreach (Control cChild in cParent.Controls.Cast<Control>().ToArray())
             {
+                DisposeControls(cChild);
                 cChild.Controls.Clear();
                 cChild.Dispose();
             }
@@ -324,9 +325,9 @@ namespace test
             pl.Location = new Point(2, 2);
             pl.AutoScroll = true;
             pl.VerticalScroll.Visible = true;
-            pl.Controls.Clear();
-
             DisposeControls(pl);
+
+            pl.Controls.Clear();
 
             int c = listView1.Items.Count;
 

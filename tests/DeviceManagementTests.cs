@@ -204,6 +204,7 @@ namespace test.Tests
         [Test]
         public void Language_RelabelsThePagesAndGroupsAndIsKept()
         {
+            var old = App.Ui(() => App.Units.SelectMany(u => new Control[] { u.bt_on, u.bt_on.Parent }).ToArray());
             try
             {
                 App.Ui(() => App.Get<ComboBox>("comboBox1").SelectedIndex = 1);
@@ -214,6 +215,8 @@ namespace test.Tests
                     Assert.AreEqual("Delay setting", App.Get<GroupBox>("groupBox1").Text);
                     Assert.AreEqual("Device IP", App.Get<ListView>("listView1").Columns[1].Text);
                     Assert.AreEqual("ON forword", App.Units[0].bt_on.Text);
+                    // the groups that the rebuild replaced are disposed, with their controls
+                    Assert.IsTrue(old.All(c => c.IsDisposed));
                 });
             }
             finally
