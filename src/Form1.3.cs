@@ -418,6 +418,16 @@ namespace test
                                     devControl[ndev].jl_sw_flag = 1;
                                     myUdp.send(ref devControl[ndev], tick, Proto.open());
                                 }
+                                else
+                                {
+                                    // The last unit is on, so the chain is done and unit 0's
+                                    // button is enabled again, as on a timeout.
+                                    mi = delegate()
+                                    {
+                                        devControl[0].bt_on.Enabled = true;
+                                    };
+                                    this.Invoke(mi);
+                                }
                             }
                         }
                         else if (devControl[ndev].jl_sw_flag == 2)
@@ -433,15 +443,24 @@ namespace test
                                     devControl[ndev].jl_sw_flag = 2;
                                     myUdp.send(ref devControl[ndev], tick, Proto.close());
                                 }
-                                else if (off_work_mode == true)
+                                else
                                 {
-                                    // The last unit is off, so the off-work chain is done.
-                                    off_work_mode = false;
+                                    // The last unit is off, so the chain is done: unit 0's button
+                                    // is enabled again, and so is button8 after off-work mode.
                                     mi = delegate()
                                     {
-                                        button8.Enabled = true;
+                                        devControl[0].bt_off.Enabled = true;
                                     };
                                     this.Invoke(mi);
+                                    if (off_work_mode == true)
+                                    {
+                                        off_work_mode = false;
+                                        mi = delegate()
+                                        {
+                                            button8.Enabled = true;
+                                        };
+                                        this.Invoke(mi);
+                                    }
                                 }
                             }
                         }

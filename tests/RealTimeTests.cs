@@ -124,7 +124,7 @@ namespace test.Tests
 
         /// <summary>
         /// The chain moves to the next unit once every masked channel of the one before is on (or
-        /// off), and skips a unit that does not answer.
+        /// off), and skips a unit that does not answer. When it ends, unit 0's button is usable again.
         /// </summary>
         [Test]
         public void Cascade_RunsDownTheListAndSkipsAUnitThatDoesNotAnswer()
@@ -140,6 +140,7 @@ namespace test.Tests
 
             App.Click(App.Units[0].bt_on);
             App.Until(() => units.State(B).Contains("CH1-8 11111111"), 30000);
+            App.Until(() => App.Units[0].bt_on.Enabled);
             var lines = units.Lines().ToList();
             Assert.Less(lines.FindIndex(l => l.StartsWith(A) && l.Contains("CH1-8 11111111")),
                 lines.FindIndex(l => l.StartsWith(B + " <- 55-00-A1-01")));
@@ -148,6 +149,7 @@ namespace test.Tests
             App.Click(App.Units[0].bt_off);
             App.Until(() => units.State(B).Contains("CH1-8 00000000"), 30000);
             StringAssert.Contains("CH1-8 00000000", units.State(A));
+            App.Until(() => App.Units[0].bt_off.Enabled);
         }
 
         [Test]
