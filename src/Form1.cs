@@ -635,12 +635,12 @@ namespace test
                 if (dev_jilian == true)
                 {
                     // In this mode jl_sw_flag is 1 after an ON sequence and 2 after an OFF
-                    // sequence. The clicked button is disabled, and the opposite button is
-                    // re-enabled on devControl[0], whichever group was clicked.
+                    // sequence. The clicked button is disabled, and the opposite button of the
+                    // same group is re-enabled.
                     devControl[dev_index].jl_sw_flag = 1;
 
                     bt_ch_btn.Enabled = false;
-                    devControl[0].bt_off.Enabled = true;
+                    devControl[dev_index].bt_off.Enabled = true;
                 }
                 // The command is sent whether or not dev_jilian is set.
                 myUdp.send(ref devControl[dev_index], tick, Proto.open());
@@ -652,7 +652,7 @@ namespace test
                 {
                     devControl[dev_index].jl_sw_flag = 2;
                     bt_ch_btn.Enabled = false;
-                    devControl[0].bt_on.Enabled = true;
+                    devControl[dev_index].bt_on.Enabled = true;
                 }
                 myUdp.send(ref devControl[dev_index], tick, Proto.close());
             }

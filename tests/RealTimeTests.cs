@@ -150,6 +150,13 @@ namespace test.Tests
             App.Until(() => units.State(B).Contains("CH1-8 00000000"), 30000);
             StringAssert.Contains("CH1-8 00000000", units.State(A));
             App.Until(() => App.Units[0].bt_off.Enabled);
+
+            // groups rebuilt while cascade is on keep their own buttons usable: ON and OFF take
+            // turns within the clicked group
+            App.Devices(A, B);
+            App.Click(App.Units[1].bt_on);
+            App.Click(App.Units[1].bt_off);
+            App.Ui(() => Assert.IsTrue(App.Units[1].bt_on.Enabled && !App.Units[1].bt_off.Enabled));
         }
 
         [Test]
