@@ -540,7 +540,13 @@ namespace test
                                 // 0x54 frames are passed on without that check.
                                 if (PK.xr == 0 || PK.buf[0] == 0x54)
                                 {
-                                    PkDeal(ip, PK.buf, PK.len);
+                                    // PkDeal runs on the UI thread, as timer1_Tick and the buttons
+                                    // do, since all of them change the units' state and controls.
+                                    MethodInvoker mi = delegate()
+                                    {
+                                        PkDeal(ip, PK.buf, PK.len);
+                                    };
+                                    this.Invoke(mi);
                                 }
                                 PK.state = 0;
                             }

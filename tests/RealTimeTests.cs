@@ -45,7 +45,13 @@ namespace test.Tests
         [Test]
         public void Status_GreensAnsweringUnitsAndRedsOthersUntilTheyAnswer()
         {
-            Show(A, Dead);
+            App.Devices(A, Dead);
+            var led = App.Units[0].led_net_status;
+            bool offUi = false;
+            App.Ui(() => led.ForeColorChanged += delegate { offUi |= led.InvokeRequired; });
+            App.Page(1);
+            App.Until(() => led.ForeColor == Color.Green && App.Units[0].chk_mask_all.Checked);
+            Assert.IsFalse(offUi, "a reply changed the lamp off the UI thread");
             App.Ui(() =>
             {
                 Assert.IsTrue(Lamps(0, Color.Gray));
