@@ -72,8 +72,8 @@ namespace test
         {
             for (int i = 0; i < 8; i++)
             {
-                periodControls.chk_ton[i].Checked = (pr.tstate[i] & (1 << 18)) == 0 ? false : true;
-                periodControls.chk_toff[i].Checked = (pr.tstate[i] & (1 << 17)) == 0 ? false : true;
+                periodControls.chk_ton[i].Checked = (pr.tstate[i] & (1 << 18)) != 0;
+                periodControls.chk_toff[i].Checked = (pr.tstate[i] & (1 << 17)) != 0;
 
                 DateTime dt1 = Util.UnixTime2DateTime(pr.ton[i].ToString());
                 DateTime dt2 = Util.UnixTime2DateTime(pr.toff[i].ToString());
@@ -92,11 +92,11 @@ namespace test
                 {
                     for (int j = 0; j < 7; j++)
                     {
-                        periodControls.chk_week[(i - 6) * 2, j].Checked = (pr.tstate[i] & (1 << j)) == 0 ? false : true;
+                        periodControls.chk_week[(i - 6) * 2, j].Checked = (pr.tstate[i] & (1 << j)) != 0;
                     }
                     for (int j = 8; j < 15; j++)
                     {
-                        periodControls.chk_week[(i - 6) * 2 + 1, j - 8].Checked = (pr.tstate[i] & (1 << j)) == 0 ? false : true;
+                        periodControls.chk_week[(i - 6) * 2 + 1, j - 8].Checked = (pr.tstate[i] & (1 << j)) != 0;
                     }
                 }
             }
@@ -332,19 +332,16 @@ namespace test
                     {
                         v = rdt[i] & 0x7f;
                         v /= 2;
-                        // Per-iteration copies, so the delegate uses this iteration's channel and
-                        // value, not later values of the loop variables.
-                        int i1 = i, j1 = j, v1 = v;
                         mi = delegate()
                         {
-                            on_delay_list[j1].Text = v1.ToString();
-                            if ((rdt[i1] & 0x80) > 0)
+                            on_delay_list[j].Text = v.ToString();
+                            if ((rdt[i] & 0x80) > 0)
                             {
-                                on_chklist[j1].Checked = true;
+                                on_chklist[j].Checked = true;
                             }
                             else
                             {
-                                on_chklist[j1].Checked = false;
+                                on_chklist[j].Checked = false;
                             }
                         };
                         this.Invoke(mi);
@@ -353,17 +350,16 @@ namespace test
                     {
                         v = rdt[i] & 0x7f;
                         v /= 2;
-                        int i1 = i, j1 = j, v1 = v;
                         mi = delegate()
                         {
-                            off_delay_list[j1].Text = v1.ToString();
-                            if ((rdt[i1] & 0x80) > 0)
+                            off_delay_list[j].Text = v.ToString();
+                            if ((rdt[i] & 0x80) > 0)
                             {
-                                off_chklist[j1].Checked = true;
+                                off_chklist[j].Checked = true;
                             }
                             else
                             {
-                                off_chklist[j1].Checked = false;
+                                off_chklist[j].Checked = false;
                             }
                         };
                         this.Invoke(mi);
@@ -931,7 +927,6 @@ namespace test
             {
                 if (devControl[i].need_update > 0)
                 {
-                    string ip_addr = devControl[i].ip.Text;
                     tstate = devControl[i].sw_state;
                     if (tstate == 0)
                     {
@@ -958,12 +953,10 @@ namespace test
                         myUdp.send(ref devControl[i], tick, Proto.tmr_on());
                     }
 
-                    int cnt = devControl[i].send_cnt;
-                    cnt++;
-                    devControl[i].send_cnt = cnt;
+                    devControl[i].send_cnt++;
                     // Sends at most six times per trigger. A 0x54 reply with 0xa6 clears
                     // need_update sooner.
-                    if (cnt >= 6)
+                    if (devControl[i].send_cnt >= 6)
                     {
                         devControl[i].need_update = 0;
                     }
@@ -1053,7 +1046,7 @@ namespace test
 
             if (saveFileDialog1.ShowDialog() == DialogResult.OK)
             {
-                string ssfn = saveFileDialog1.FileName.ToString();
+                string ssfn = saveFileDialog1.FileName;
                 try
                 {
                     File.Copy(stfn, ssfn, true);

@@ -612,7 +612,7 @@ namespace test
             
             Control[] c = grp.Controls.Find("rip", false);
             if (c.Length == 0) return;
-            string ip = (string)c[0].Text;
+            string ip = c[0].Text;
             if (devControl == null) return;
 
             // This is a linear search by IP text. The break leaves index below Length, so the
@@ -748,7 +748,7 @@ namespace test
 
             Control[] c = grp.Controls.Find("rip", false);
             if (c.Length == 0) return;
-            string ip = (string)c[0].Text;
+            string ip = c[0].Text;
 
             for (index = 0; index < devControl.Length; index++)
             {
