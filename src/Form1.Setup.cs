@@ -487,7 +487,7 @@ namespace test
                     // finished frame still in buf. If one datagram holds two frames, only the last
                     // one is left in buf.
                     case 0:
-                        if (bb == 0x55)
+                        if (bb == ConstVal.HEAD_SHORT)
                         { //old 短包
                             s = 1;
                             rlen = 0; xr = 0;
@@ -495,7 +495,7 @@ namespace test
                             // the bytes after it, and that includes the last byte of the frame.
                             buf[rlen++] = bb;
                         }
-                        else if (bb == 0x56)
+                        else if (bb == ConstVal.HEAD_LONG)
                         { //new 长包
                             s = 2;
                             rlen = 0; xr = 0;

@@ -5,7 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Data.SQLite;
-
+using constval;
 using udp;
 
 namespace test
@@ -319,10 +319,10 @@ namespace test
 
             switch (rdt[0])
             {
-                case 0x56:
+                case ConstVal.HEAD_LONG:
                     if (len != 25)
                         return;
-                    if (rdt[2] != 0xa7)
+                    if (rdt[2] != ConstVal.CMD_DELAY)
                         return;
 
                     // Bytes 3 to 11 carry the on settings of 9 channels, and bytes 12 to 20 the
@@ -372,23 +372,23 @@ namespace test
                     };
                     this.Invoke(mi);
                     break;
-                case 0x54:
+                case ConstVal.HEAD_ACK:
                     // 0xa7 acknowledges a delay save. 0xa6 acknowledges a timed switch and stops
                     // further resends from period_deal.
-                    if (rdt[2] == 0xa7)
+                    if (rdt[2] == ConstVal.CMD_DELAY)
                     {
                         string str = (lang_flag == 0) ? "保存成功!" : "Save successful!";
                         MessageBox.Show(str);
                     }
-                    else if (rdt[2] == 0xa6)
+                    else if (rdt[2] == ConstVal.CMD_TMR)
                     {
                         devControl[ndev].need_update = 0;
                     }
                     break;
-                case 0x57:
+                case ConstVal.HEAD_STATUS:
                     if (len != 7)
                         return;
-                    if (rdt[2] != 0xb0)
+                    if (rdt[2] != ConstVal.CMD_CHECK)
                         return;
                     int led = rdt[4];
                     int mask = rdt[5];
@@ -497,7 +497,7 @@ namespace test
                 switch (PK.state)
                 {
                     case 0:
-                        if (rdt[i] == 0x56)
+                        if (rdt[i] == ConstVal.HEAD_LONG)
                         {
                             // The header byte fixes the total frame length: 0x56 gives 25 bytes,
                             // 0x57 gives 7, 0x54 gives 3. The header is stored but not XORed into
@@ -508,7 +508,7 @@ namespace test
                             PK.buf[PK.index++] = rdt[i];
                             PK.state++;
                         }
-                        else if (rdt[i] == 0x57)
+                        else if (rdt[i] == ConstVal.HEAD_STATUS)
                         {
                             PK.len = 7;
                             PK.index = 0;
@@ -516,7 +516,7 @@ namespace test
                             PK.buf[PK.index++] = rdt[i];
                             PK.state++;
                         }
-                        else if (rdt[i] == 0x54)
+                        else if (rdt[i] == ConstVal.HEAD_ACK)
                         {
                             PK.len = 3;
                             PK.index = 0;
@@ -534,7 +534,7 @@ namespace test
                             {
                                 // Accepts a frame when the bytes after the header XOR to zero.
                                 // 0x54 frames are passed on without that check.
-                                if (PK.xr == 0 || PK.buf[0] == 0x54)
+                                if (PK.xr == 0 || PK.buf[0] == ConstVal.HEAD_ACK)
                                 {
                                     // PkDeal runs on the UI thread, as timer1_Tick and the buttons
                                     // do, since all of them change the units' state and controls.
