@@ -549,7 +549,7 @@ namespace test
 
                 myUdp = new udp.MyUdp();
                 myUdp.RcvEvent += new udp.MyUdp.RcvHandler(RcvDeal);
-                myUdp.beginRecive();
+                myUdp.beginReceive();
             }
             catch (Exception ex)
             {
@@ -611,7 +611,7 @@ namespace test
             timer1.Enabled = true;
             // pl only gets wheel events while it has focus. That is why the handlers below call
             // pl.Focus() when tab 1 is showing.
-            pl.MouseWheel += new MouseEventHandler(FormSample_MouseWheel);
+            pl.MouseWheel += new MouseEventHandler(pl_MouseWheel);
 
             dev_jilian = test.Properties.Settings.Default.DevJilian;
             chkRealTimeJilian.Checked = dev_jilian;
@@ -786,14 +786,14 @@ namespace test
                     }
                 }
 
-                string insert_str;
+                string sql;
                 using (m_dbConnection = new SQLiteConnection(String.Format("Data Source={0};Version=3;", db_name)))
                 {
                     m_dbConnection.Open();
 
                     // Every devlist row whose devip equals oldip is rewritten.
-                    insert_str = "update devlist set name=@name,ch1name=@ch1,ch2name=@ch2,ch3name=@ch3,ch4name=@ch4,ch5name=@ch5,ch6name=@ch6,ch7name=@ch7,ch8name=@ch8,devip=@devip where devip=@oldip";
-                    using (SQLiteCommand cmd = new SQLiteCommand(insert_str, m_dbConnection))
+                    sql = "update devlist set name=@name,ch1name=@ch1,ch2name=@ch2,ch3name=@ch3,ch4name=@ch4,ch5name=@ch5,ch6name=@ch6,ch7name=@ch7,ch8name=@ch8,devip=@devip where devip=@oldip";
+                    using (SQLiteCommand cmd = new SQLiteCommand(sql, m_dbConnection))
                     {
                         cmd.Parameters.AddWithValue("@name", textBox1.Text);
                         cmd.Parameters.AddWithValue("@ch1", textBox20.Text);
@@ -861,17 +861,17 @@ namespace test
             chname[6] = textBox26.Text;
             chname[7] = textBox27.Text;
 
-            string insert_str;
+            string sql;
             using (m_dbConnection = new SQLiteConnection(String.Format("Data Source={0};Version=3;", db_name)))
             {
                 m_dbConnection.Open();
                
-                insert_str = "insert into devlist (name, devip, ch1name, ch2name, ch3name, ch4name, ch5name, ch6name, ch7name, ch8name) values (@name, @devip, @ch1, @ch2, @ch3, @ch4, @ch5, @ch6, @ch7, @ch8)";
-                using (SQLiteCommand cmd = new SQLiteCommand(insert_str, m_dbConnection))
+                sql = "insert into devlist (name, devip, ch1name, ch2name, ch3name, ch4name, ch5name, ch6name, ch7name, ch8name) values (@name, @devip, @ch1, @ch2, @ch3, @ch4, @ch5, @ch6, @ch7, @ch8)";
+                using (SQLiteCommand cmd = new SQLiteCommand(sql, m_dbConnection))
                 {
                     cmd.Parameters.AddWithValue("@name", name);
                     cmd.Parameters.AddWithValue("@devip", ip);
-                    // These parameter names must match @ch1 to @ch8 in insert_str.
+                    // These parameter names must match @ch1 to @ch8 in sql.
                     for (int k = 0; k < 8; k++)
                         cmd.Parameters.AddWithValue("@ch" + (k + 1), chname[k]);
                     cmd.ExecuteNonQuery();
@@ -898,13 +898,13 @@ namespace test
             if (ip.Equals("..."))
                 return;
 
-            string insert_str;
+            string sql;
             using (m_dbConnection = new SQLiteConnection(String.Format("Data Source={0};Version=3;", db_name)))
             {
                 m_dbConnection.Open();
                 
-                insert_str = "delete from devlist where devip=@devip";
-                using (SQLiteCommand cmd = new SQLiteCommand(insert_str, m_dbConnection))
+                sql = "delete from devlist where devip=@devip";
+                using (SQLiteCommand cmd = new SQLiteCommand(sql, m_dbConnection))
                 {
                     cmd.Parameters.AddWithValue("@devip", ip);
                     cmd.ExecuteNonQuery();

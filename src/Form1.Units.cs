@@ -1013,13 +1013,13 @@ namespace test
                 result = MessageBox.Show(str, str1, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
                 if (result == DialogResult.OK)
                 {
-                    string ssfn = dialog.FileName;
+                    string selected_file = dialog.FileName;
                     // The import overwrites the working database in the startup folder, then the
                     // device list is reloaded from it.
-                    string stfn = Application.StartupPath + "\\" + db_name;
+                    string db_file = Application.StartupPath + "\\" + db_name;
                     try
                     {
-                        File.Copy(ssfn, stfn, true);
+                        File.Copy(selected_file, db_file, true);
                         devlist_fill();
                     }
                     catch
@@ -1038,7 +1038,7 @@ namespace test
         private void btExport_Click(object sender, EventArgs e)
         {
             // The export copies the same working database file that import replaces.
-            string stfn = Application.StartupPath + "\\" + db_name;
+            string db_file = Application.StartupPath + "\\" + db_name;
             SaveFileDialog saveFileDialog1 = new SaveFileDialog();
             saveFileDialog1.Filter = "db file(*.db)|*.db";
             saveFileDialog1.FilterIndex = 1;
@@ -1046,10 +1046,10 @@ namespace test
 
             if (saveFileDialog1.ShowDialog() == DialogResult.OK)
             {
-                string ssfn = saveFileDialog1.FileName;
+                string selected_file = saveFileDialog1.FileName;
                 try
                 {
-                    File.Copy(stfn, ssfn, true);
+                    File.Copy(db_file, selected_file, true);
                 }
                 catch
                 {

@@ -302,7 +302,7 @@ namespace test
         /// The mouse position, relative to the panel, is turned into a screen point by
         /// pl.PointToScreen. Scrolling happens only while that point falls inside the panel.
         /// </summary>
-        void FormSample_MouseWheel(object sender, MouseEventArgs e)
+        void pl_MouseWheel(object sender, MouseEventArgs e)
         {
             Point _p2 = pl.PointToScreen(new Point(e.X, e.Y));
 
@@ -421,11 +421,11 @@ namespace test
                     devControl[i].led_net_status = led;
 
 
-                    Label label = new Label();
-                    label.Text = "IP";
-                    label.AutoSize = true;
-                    label.Location = new System.Drawing.Point(6, 41);
-                    grp[i].Controls.Add(label);
+                    Label label_ip = new Label();
+                    label_ip.Text = "IP";
+                    label_ip.AutoSize = true;
+                    label_ip.Location = new System.Drawing.Point(6, 41);
+                    grp[i].Controls.Add(label_ip);
 
                     Label lcd = new Label();
                     lcd.Text = "LCD";
@@ -433,11 +433,11 @@ namespace test
                     lcd.Location = new System.Drawing.Point(191, 45);
                     grp[i].Controls.Add(lcd);
 
-                    Label label2 = new Label();
-                    label2.Text = name;
-                    label2.AutoSize = true;
-                    label2.Location = new System.Drawing.Point(6, 16);
-                    grp[i].Controls.Add(label2);
+                    Label label_name = new Label();
+                    label_name.Text = name;
+                    label_name.AutoSize = true;
+                    label_name.Location = new System.Drawing.Point(6, 16);
+                    grp[i].Controls.Add(label_name);
 
 
                     Label[] chN = new Label[8];
@@ -480,7 +480,7 @@ namespace test
                     // Click is used here rather than CheckedChanged, so setting Checked from code
                     // raises no event. The mask-all handler sets the eight channel boxes that way,
                     // and so sends no extra per-channel mask packets.
-                    chk_mask_all.Click += grp_chk_CheckedChanged;
+                    chk_mask_all.Click += grp_chk_Click;
                     grp[i].Controls.Add(chk_mask_all);
                     devControl[i].chk_mask_all = chk_mask_all;
 
@@ -492,7 +492,7 @@ namespace test
                         chk_mask_ch[j].AutoSize = true;
                         chk_mask_ch[j].Text = "M";
                         chk_mask_ch[j].Location = new Point(248 + 54 * j, 65);
-                        chk_mask_ch[j].Click += grp_chk_CheckedChanged;
+                        chk_mask_ch[j].Click += grp_chk_Click;
                         grp[i].Controls.Add(chk_mask_ch[j]);
                         devControl[i].chk_mask_ch[j] = chk_mask_ch[j];
                     }
@@ -501,11 +501,11 @@ namespace test
                     chk_mask_lock.Name = "chk_mask_lock";
                     chk_mask_lock.Text = "LOCK";
                     // The box is disabled, so users cannot click it. Its name matches neither
-                    // branch of grp_chk_CheckedChanged, so a click there would send nothing.
+                    // branch of grp_chk_Click, so a click there would send nothing.
                     chk_mask_lock.Enabled = false;
                     chk_mask_lock.AutoSize = true;
                     chk_mask_lock.Location = new Point(677, 65);
-                    chk_mask_lock.Click += grp_chk_CheckedChanged;
+                    chk_mask_lock.Click += grp_chk_Click;
                     grp[i].Controls.Add(chk_mask_lock);
                     devControl[i].chk_lock = chk_mask_lock;
 
@@ -603,8 +603,8 @@ namespace test
         /// </summary>
         private void grp_bt_clicked(object sender, EventArgs e)
         {
-            Button bt_ch_btn = sender as Button;
-            GroupBox grp = bt_ch_btn.Parent as GroupBox;
+            Button bt = sender as Button;
+            GroupBox grp = bt.Parent as GroupBox;
 
             int index = 0;
             int dev_index = 0;
@@ -630,7 +630,7 @@ namespace test
 
             // Dispatch goes by control Name, not Text, because the sequence button captions depend
             // on lang_flag.
-            if (bt_ch_btn.Name.Equals("bt_on"))
+            if (bt.Name.Equals("bt_on"))
             {
                 if (dev_jilian == true)
                 {
@@ -639,40 +639,40 @@ namespace test
                     // same group is re-enabled.
                     devControl[dev_index].jl_sw_flag = 1;
 
-                    bt_ch_btn.Enabled = false;
+                    bt.Enabled = false;
                     devControl[dev_index].bt_off.Enabled = true;
                 }
                 // The command is sent whether or not dev_jilian is set.
                 myUdp.send(ref devControl[dev_index], tick, Proto.open());
             }
-            else if (bt_ch_btn.Name.Equals("bt_off"))
+            else if (bt.Name.Equals("bt_off"))
             {
                 
                 if (dev_jilian == true)
                 {
                     devControl[dev_index].jl_sw_flag = 2;
-                    bt_ch_btn.Enabled = false;
+                    bt.Enabled = false;
                     devControl[dev_index].bt_on.Enabled = true;
                 }
                 myUdp.send(ref devControl[dev_index], tick, Proto.close());
             }
-            else if (bt_ch_btn.Name.Equals("bt_all"))
+            else if (bt.Name.Equals("bt_all"))
             {
                 Color _c;
                 string _s;
                 // The button text holds the state: "ALL" means the next click opens everything,
                 // "CLEAR" means it closes everything. Lamps and channel captions are set locally
                 // right after sending, with no reply awaited.
-                if (bt_ch_btn.Text.Equals("ALL"))
+                if (bt.Text.Equals("ALL"))
                 {
-                    bt_ch_btn.Text = "CLEAR";
+                    bt.Text = "CLEAR";
                     _c = Color.Red;
                     _s = "OFF";
                     myUdp.send(ref devControl[dev_index], tick, Proto.open_all());
                 }
                 else
                 {
-                    bt_ch_btn.Text = "ALL";
+                    bt.Text = "ALL";
                     _c = Color.Gray;
                     _s = "ON";
                     myUdp.send(ref devControl[dev_index], tick, Proto.close_all());
@@ -687,20 +687,20 @@ namespace test
                 devControl[dev_index].bt_lcd.Text = _s;
                 devControl[dev_index].led_lcd.ForeColor = _c;
             }
-            else if (bt_ch_btn.Name.Equals("bt_lcd"))
+            else if (bt.Name.Equals("bt_lcd"))
             {
                 // "ON" on the button means the output is off and the click will switch it on. The
                 // text is compared literally, so these captions must not be localized.
-                if (bt_ch_btn.Text.Equals("ON"))
+                if (bt.Text.Equals("ON"))
                 {
-                    bt_ch_btn.Text = "OFF";
+                    bt.Text = "OFF";
                     devControl[dev_index].led_lcd.ForeColor = Color.Red;
                     // Channel 0x00 addresses the LCD, while the eight outputs use 1..8.
                     myUdp.send(ref devControl[dev_index], tick, Proto.open_ch(0x00));
                 }
                 else
                 {
-                    bt_ch_btn.Text = "ON";
+                    bt.Text = "ON";
                     devControl[dev_index].led_lcd.ForeColor = Color.Gray;
                     myUdp.send(ref devControl[dev_index], tick, Proto.close_ch(0x00));
                 }
@@ -709,18 +709,18 @@ namespace test
             {
                 for (index = 0; index < 8; index++)
                 {
-                    if (bt_ch_btn.Name.Equals("bt_ch_" + index))
+                    if (bt.Name.Equals("bt_ch_" + index))
                     {
-                        if (bt_ch_btn.Text.Equals("ON"))
+                        if (bt.Text.Equals("ON"))
                         {
-                            bt_ch_btn.Text = "OFF";
+                            bt.Text = "OFF";
                             devControl[dev_index].led_ch[index].ForeColor = Color.Red;
                             // index is zero-based, so CH1 is sent as 1 and CH8 as 8.
                             myUdp.send(ref devControl[dev_index], tick, Proto.open_ch((byte)(index + 1)));
                         }
                         else
                         {
-                            bt_ch_btn.Text = "ON";
+                            bt.Text = "ON";
                             devControl[dev_index].led_ch[index].ForeColor = Color.Gray;
                             myUdp.send(ref devControl[dev_index], tick, Proto.close_ch((byte)(index + 1)));
                         }
@@ -733,7 +733,7 @@ namespace test
         /// <summary>
         /// When Click fires, chk.Checked already holds the new state.
         /// </summary>
-        private void grp_chk_CheckedChanged(object sender, EventArgs e)
+        private void grp_chk_Click(object sender, EventArgs e)
         {
             CheckBox chk = sender as CheckBox;
             GroupBox grp = chk.Parent as GroupBox;

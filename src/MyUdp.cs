@@ -27,14 +27,14 @@ namespace udp
             client.Client.Bind(new IPEndPoint(IPAddress.Any, ConstVal.HOST_PORT));
         }
 
-        public void beginRecive()
+        public void beginReceive()
         {
-            Thread t = new Thread(recive);
+            Thread t = new Thread(receive);
             t.IsBackground = true;
             t.Start();
         }
 
-        private void recive()
+        private void receive()
         {
             while (true)
             {

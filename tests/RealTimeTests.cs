@@ -243,7 +243,7 @@ namespace test.Tests
         {
             Show(A, B, Dead, Dead, Dead, Dead);
             var pl = App.Get<Panel>("pl");
-            App.Call("FormSample_MouseWheel", pl, new MouseEventArgs(MouseButtons.None, 0, 20, 5, -120));
+            App.Call("pl_MouseWheel", pl, new MouseEventArgs(MouseButtons.None, 0, 20, 5, -120));
             Assert.AreEqual(120, App.Ui(() => pl.VerticalScroll.Value));
         }
     }
